@@ -409,13 +409,13 @@ namespace AlviMex
         }
 
         /// <summary>
-        /// The name is cut at the first dot, so "a.b.txt" becomes "a" and ".profile" becomes "".
+        /// The name is cut at the last dot, so "a.b.txt" becomes "a.b", and ".profile" is kept whole.
         /// </summary>
         private string GetNameWithoutExt(string aName)
         {
-            if (aName.Contains(("."))) 
+            if (aName.LastIndexOf(".") > 0) 
             {
-                string aNameNoExt = aName.Substring(0, aName.IndexOf("."));
+                string aNameNoExt = aName.Substring(0, aName.LastIndexOf("."));
                 return aNameNoExt;
             }
             else 
@@ -442,13 +442,14 @@ namespace AlviMex
         }
 
         /// <summary>
-        /// In Manual mode, or when the directory does not exist, the existing rows are left
-        /// untouched. Rows are cleared only after GetFiles has returned, so an exception from
-        /// GetFiles keeps the old list.
+        /// In Manual mode, with no DirectoryPath, or when the directory does not exist, the existing
+        /// rows are left untouched. Rows are cleared only after GetFiles has returned, so an
+        /// exception from GetFiles keeps the old list.
         /// </summary>
         private void PopulateRows()
         {
             if (this._FileMode == AIFileMode.Manual) return;
+            if (string.IsNullOrEmpty(this._directoryPath)) return;
 
             DirectoryInfo aDirInfo = new DirectoryInfo(this._directoryPath);
             if (!aDirInfo.Exists) return;
@@ -631,9 +632,9 @@ namespace AlviMex
                 _font = this.Font;
             }
 
-            // The Tag is cast straight to AIRowInfo, so every row in this grid must carry one.
-            // Rows with no icon are left as they were drawn by the base painting.
-            if (((AIRowInfo)this.Rows[e.RowIndex].Tag).RowIcon == null) return;
+            // Rows with no AIRowInfo Tag, such as the new row, or no icon are left as they were
+            // drawn by the base painting.
+            if (this.Rows[e.RowIndex].Tag == null || ((AIRowInfo)this.Rows[e.RowIndex].Tag).RowIcon == null) return;
 
             // Selection colours come from the grid's DefaultCellStyle, not the column's style, so
             // shading is replaced while a row is selected.
@@ -776,6 +777,8 @@ namespace AlviMex
 
                 if (aInfo1.Length < aInfo2.Length) {
                     intCompare = -1;
+                } else if (aInfo1.Length == aInfo2.Length) {
+                    intCompare = 0;
                 } else {
                     intCompare = 1;
                 }
@@ -804,6 +807,8 @@ namespace AlviMex
 
                 if (aInfo1.LastWriteTime < aInfo2.LastWriteTime) {
                     intCompare = -1;
+                } else if (aInfo1.LastWriteTime == aInfo2.LastWriteTime) {
+                    intCompare = 0;
                 } else {
                     intCompare = 1;
                 }

@@ -115,6 +115,9 @@ namespace AlviMex.Tests
             Assert.Equal("File", aRows["empty"].Cells["FileType"].Value);
 
             Assert.Empty(this.HostFolder(Path.Combine(this._folder, "missing")).Rows);
+            AIFileGridView aNoFolder = this.Host(new AIFileGridView());
+            aNoFolder.RefreshView();
+            Assert.Empty(aNoFolder.Rows);
         }
 
         [Fact]
@@ -132,7 +135,7 @@ namespace AlviMex.Tests
                 UseFileNameColumnShading = false
             });
             Assert.Equal(new[] { "FileName" }, aGrid.Columns.Cast<DataGridViewColumn>().Select(c => c.Name));
-            Assert.Equal("report", aGrid.Rows[0].Cells["FileName"].Value);
+            Assert.Equal("report.final", aGrid.Rows[0].Cells["FileName"].Value);
             Assert.Equal(0, aGrid.Columns["FileName"].DefaultCellStyle.BackColor.A);
 
             AIFileGridView aShaded = this.HostFolder(this._folder);
@@ -305,6 +308,10 @@ namespace AlviMex.Tests
                     Color aBack = aRow.Selected ? aGrid.DefaultCellStyle.SelectionBackColor : Color.FromArgb(244, 244, 244);
                     Assert.Equal(aBack.ToArgb(), aBitmap.GetPixel(aCell.Right - 3, aCell.Y + 3).ToArgb());
                 }
+
+                // The new row carries no Tag and is left to the base painting.
+                aGrid.AllowUserToAddRows = true;
+                aGrid.DrawToBitmap(aBitmap, new Rectangle(0, 0, aGrid.Width, aGrid.Height));
             }
         }
 
