@@ -747,8 +747,8 @@ namespace AlviMex
 
         /// <summary>
         /// The base comparison runs first. For size and date it is replaced by a comparison of the
-        /// real FileInfo values. Equal values give 1, never 0. If either row has no Tag, Handled is
-        /// set false and the base result is used.
+        /// real FileInfo values, and equal values give 0. If either row has no Tag, Handled is set
+        /// false and the base result is used.
         /// </summary>
         protected override void OnSortCompare(DataGridViewSortCompareEventArgs e)
         {
@@ -767,9 +767,7 @@ namespace AlviMex
                 if (this.Rows[e.RowIndex2].Tag != null)
                     aInfo2 = ((AIRowInfo)this.Rows[e.RowIndex2].Tag).RowFileInfo;
 
-                // This uses a non-short-circuit |, so both null checks are always evaluated. That
-                // is harmless here because neither side has effects.
-                if (aInfo1 == null | aInfo2 == null) 
+                if (aInfo1 == null || aInfo2 == null) 
                 {
                     e.Handled = false;
                     return;
@@ -798,7 +796,7 @@ namespace AlviMex
                 if (this.Rows[e.RowIndex2].Tag != null)
                     aInfo2 = ((AIRowInfo)this.Rows[e.RowIndex2].Tag).RowFileInfo;
 
-                if (aInfo1 == null | aInfo2 == null) 
+                if (aInfo1 == null || aInfo2 == null) 
                 {
                     e.Handled = false;
                     return;
