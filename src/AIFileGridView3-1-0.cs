@@ -467,8 +467,7 @@ namespace AlviMex
                     System.Drawing.Icon aIcon = GetFileIcon(aFileList[i].FullName, IconSize.Small, false);
                     string aType = GetFileType(aFileList[i].FullName);
 
-                    // GetFileType is called again here, so aType is not what fills the cell.
-                    AddCellData(aRow,aFileList[i].Name, GetFileType(aFileList[i].FullName),aFileList[i].LastWriteTime,aFileList[i].Length);
+                    AddCellData(aRow,aFileList[i].Name, aType,aFileList[i].LastWriteTime,aFileList[i].Length);
                     aRow.Tag = new AIRowInfo(aFileList[i],aIcon);
                     aRow.Resizable = DataGridViewTriState.False;
                     this.Rows.Add(aRow);
@@ -478,16 +477,10 @@ namespace AlviMex
         }
 
         /// <summary>
-        /// The icon column is built but never added. The icon is painted into the name column by
-        /// OnCellPainting instead.
+        /// There is no icon column. The icon is painted into the name column by OnCellPainting.
         /// </summary>
         private void CreateColumns()
         {
-            DataGridViewImageColumn aIconCol = new DataGridViewImageColumn();
-            aIconCol.Name = "FileIcon";
-            aIconCol.HeaderText = "";
-            aIconCol.Width = 30;
-
             DataGridViewTextBoxColumn aNameCol = new DataGridViewTextBoxColumn();
             aNameCol.Name = "FileName";
             aNameCol.HeaderText = "Name";
@@ -544,12 +537,11 @@ namespace AlviMex
             WinAPI.SHFILEINFO sh = new WinAPI.SHFILEINFO();
 
             string strHold = "";
-            uint ret = WinAPI.SHGFI_TYPENAME;
-            WinAPI.SHGetFileInfo(strFilename, 0, out sh, Marshal.SizeOf(sh), ret);
+            WinAPI.SHGetFileInfo(strFilename, 0, out sh, Marshal.SizeOf(sh), WinAPI.SHGFI_TYPENAME);
             //return value
             strHold = sh.szTypeName;
             //prevent memory leak from sh.hIcon
-            if (sh.hIcon != (IntPtr)0)
+            if (sh.hIcon != IntPtr.Zero)
             {
                 WinAPI.DestroyIcon(sh.hIcon);
             }
@@ -558,20 +550,18 @@ namespace AlviMex
 
         /// <summary>
         /// SHGFI_USEFILEATTRIBUTES lets the shell answer from the name and extension without
-        /// opening the file. The flags are distinct bits, so += acts like OR. SHGFI_LARGEICON is 0
-        /// and adds nothing.
+        /// opening the file. SHGFI_LARGEICON is 0 and adds nothing.
         /// </summary>
         public static Icon GetFileIcon(string name, IconSize size, bool linkOverlay)
         {
             WinAPI.SHFILEINFO shinfo = new WinAPI.SHFILEINFO();
             uint flags = WinAPI.SHGFI_ICON | WinAPI.SHGFI_USEFILEATTRIBUTES;
-            if (linkOverlay) flags += WinAPI.SHGFI_LINKOVERLAY;
+            if (linkOverlay) flags |= WinAPI.SHGFI_LINKOVERLAY;
             if (IconSize.Small == size)
-                flags += WinAPI.SHGFI_SMALLICON;
+                flags |= WinAPI.SHGFI_SMALLICON;
             else
-                flags += WinAPI.SHGFI_LARGEICON;
+                flags |= WinAPI.SHGFI_LARGEICON;
             WinAPI.SHGetFileInfo(name, 0, out shinfo, Marshal.SizeOf(shinfo), flags);
-            string _type = Convert.ToString(shinfo.szTypeName.Trim());
             // The handle is cloned and then destroyed, so the returned Icon does not depend on the
             // shell handle.
             Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
@@ -613,9 +603,7 @@ namespace AlviMex
             if (this.DefaultCellStyle.ForeColor.A != 0)
                 aForeColor.Color = this.DefaultCellStyle.ForeColor; 
 
-            Pen aBackColor = new Pen(Color.White);
-
-            aBackColor = new Pen(this.DefaultCellStyle.BackColor);
+            Pen aBackColor = new Pen(this.DefaultCellStyle.BackColor);
 
             // A column back colour with alpha 0 counts as unset, so the grid default is kept. This
             // is how the gray name shading from CreateColumns is used.
@@ -644,7 +632,7 @@ namespace AlviMex
                 aForeColor.Color = this.DefaultCellStyle.SelectionForeColor;
             }
 
-            g.FillRectangle(aBackColor.Brush, new Rectangle(e.CellBounds.X,e.CellBounds.Y,e.CellBounds.Width,e.CellBounds.Height));
+            g.FillRectangle(aBackColor.Brush, e.CellBounds);
             
             if (this.CellBorderStyle == DataGridViewCellBorderStyle.SingleHorizontal)
             {
@@ -661,7 +649,7 @@ namespace AlviMex
                 g.DrawLine(new Pen(this.GridColor), 
                     e.CellBounds.X, 
                     e.CellBounds.Y + e.CellBounds.Height - 1, 
-                    e.CellBounds.X + e.CellBounds.Width - 0,
+                    e.CellBounds.X + e.CellBounds.Width,
                     e.CellBounds.Y + e.CellBounds.Height - 1
                 );
 
