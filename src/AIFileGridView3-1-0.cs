@@ -424,13 +424,13 @@ namespace AlviMex
             }
         }
 
-        private void AddCellData(DataGridViewRow aRow, string Name, string FileType, DateTime LastMod, long fileSize)
+        private void AddCellData(DataGridViewRow aRow, string fileName, string FileType, DateTime LastMod, long fileSize)
         {
             // The name is shortened before it is stored. RemoveFileItem(string) therefore also
             // compares against this shortened cell text.
-            if (this._showFileExtension == false) Name = GetNameWithoutExt(Name);
+            if (this._showFileExtension == false) fileName = GetNameWithoutExt(fileName);
 
-            if (this.Columns.Contains("FileName")) aRow.Cells[this.Columns["FileName"].Index].Value = Name;
+            if (this.Columns.Contains("FileName")) aRow.Cells[this.Columns["FileName"].Index].Value = fileName;
             // Sizes are always shown in whole KB here, so the text is not useful for ordering.
             // Sorting on this column uses the FileInfo in OnSortCompare instead.
             if (this.Columns.Contains("FileSize")) aRow.Cells[this.Columns["FileSize"].Index].Value = FormatSize(fileSize, AIFileSizes.KB);
@@ -612,12 +612,12 @@ namespace AlviMex
                 aBackColor = new Pen(this.Columns[e.ColumnIndex].DefaultCellStyle.BackColor); 
             }
 
-            Font _font = new Font("Microsoft Sans Serif", 8);
+            Font aFont = new Font("Microsoft Sans Serif", 8);
 
             if (aCell.Style.Font != null) {
-                _font = aCell.Style.Font;
+                aFont = aCell.Style.Font;
             } else if (this.Font != null) { 
-                _font = this.Font;
+                aFont = this.Font;
             }
 
             // Rows with no AIRowInfo Tag, such as the new row, or no icon are left as they were
@@ -680,9 +680,9 @@ namespace AlviMex
             string displayText = (string)aCell.Value;
             // When 24px or less is left for text, a single "." is drawn instead of trying to trim.
             if (e.CellBounds.Width - 24 > 2) {
-                if (g.MeasureString(displayText, _font).Width > e.CellBounds.Width - 24) {
+                if (g.MeasureString(displayText, aFont).Width > e.CellBounds.Width - 24) {
                     // calculate how small to compress the string
-                    displayText = TrimTextTo(displayText, g, _font, e.CellBounds.Width - 24);
+                    displayText = TrimTextTo(displayText, g, aFont, e.CellBounds.Width - 24);
 
                 }
             } else {
@@ -690,10 +690,10 @@ namespace AlviMex
             }
             // This centres one line of text vertically. For a 22px row with a 13px font height,
             // the offset is (22 - 13) / 2 = 4.
-            Int32 contentOffsetY = (Int32)((e.CellBounds.Height - _font.GetHeight()) / 2f);
+            Int32 contentOffsetY = (Int32)((e.CellBounds.Height - aFont.GetHeight()) / 2f);
 
-            g.DrawString(displayText, _font, aForeColor.Brush, 
-                new RectangleF(e.CellBounds.X + 24, e.CellBounds.Y + contentOffsetY, width, _font.GetHeight()), aFormat);
+            g.DrawString(displayText, aFont, aForeColor.Brush, 
+                new RectangleF(e.CellBounds.X + 24, e.CellBounds.Y + contentOffsetY, width, aFont.GetHeight()), aFormat);
 
             // The icon goes in a fixed 16x16 box 4px in from the left and 2px down, inside the
             // 24px gutter left before the text. Rows much shorter than 20px will clip it.
@@ -710,9 +710,9 @@ namespace AlviMex
         /// added. The ".." itself is not measured, so the result can be slightly wider than aWidth.
         /// Empty input returns "..".
         /// </summary>
-        private string TrimTextTo(string Text, Graphics aGraphics, Font aFont, int aWidth) 
+        private string TrimTextTo(string aText, Graphics aGraphics, Font aFont, int aWidth) 
         {
-            string newText = Text;
+            string newText = aText;
 
             // MeasureString runs once per removed character, so long names in narrow columns cost
             // one measure per character.
