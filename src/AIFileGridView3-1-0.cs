@@ -309,7 +309,6 @@ namespace AlviMex
             double dblFormattedSize = 0;
             double originalSize = dblSizeInBytes;
             int j = 0;
-            int sizeRequired = (int)SizeRequired;
             String formatStr = "#,##0";
             String suffix = "";
 
@@ -321,9 +320,9 @@ namespace AlviMex
                 }
             }
 
-            switch (sizeRequired)
+            switch (SizeRequired)
             {
-                case 0:
+                case AIFileSizes.lowest:
                     dblFormattedSize = dblSizeInBytes;
                     // j counts the divisions by 1024, so 0 is bytes, 1 is KB, 2 is MB and 3 is GB.
                     // Anything from 4 up still carries the " bytes" suffix.
@@ -350,19 +349,19 @@ namespace AlviMex
                             break;
                     }
                     break;
-                case 1:
+                case AIFileSizes.bytes:
                     dblFormattedSize = dblSizeInBytes;
                     suffix = " bytes";
                     break;
-                case 2:
+                case AIFileSizes.KB:
                     dblFormattedSize = dblSizeInBytes / 1024;
                     suffix = " KB";
                     break;
-                case 3:
+                case AIFileSizes.MB:
                     dblFormattedSize = dblSizeInBytes / 1024 / 1024;
                     suffix = " MB";
                     break;
-                case 4:
+                case AIFileSizes.GB:
                     dblFormattedSize = dblSizeInBytes / 1024 / 1024 / 1024;
                     suffix = " GB";
                     break;
