@@ -412,9 +412,10 @@ namespace AlviMex
         /// </summary>
         private string GetNameWithoutExt(string aName)
         {
-            if (aName.LastIndexOf(".") > 0) 
+            int aLastDot = aName.LastIndexOf(".");
+            if (aLastDot > 0) 
             {
-                string aNameNoExt = aName.Substring(0, aName.LastIndexOf("."));
+                string aNameNoExt = aName.Substring(0, aLastDot);
                 return aNameNoExt;
             }
             else 
